@@ -1,0 +1,11 @@
+using ModuleShared;
+
+namespace InstanceManagerPlugin
+{
+    /// <summary>
+    /// Plugin settings.
+    /// </summary>
+    public class Settings : SettingStore
+    {
+    }
+}
