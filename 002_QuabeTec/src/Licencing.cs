@@ -26,7 +26,7 @@ namespace QuabeTec
 
     public class Licencing
     {
-        private const string serverURI = "https://auth.licensing.example/Service.svc";
+        private static readonly string serverURI = Environment.GetEnvironmentVariable("QUABETEC_LICENCE_SERVER") ?? "https://auth.licensing.example/Service.svc";
         private readonly byte[] CSP;
         private readonly LicencingClient.ServiceClient LSClient;
 
