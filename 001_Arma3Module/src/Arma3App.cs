@@ -315,7 +315,7 @@ namespace Arma3Module
                 // Default config doesn't exist, write a template.
                 string cfg = typeof(Arma3App).Assembly.GetManifestResourceStream("Arma3Module.CONFIG_server.cfg").ReadToEnd();
 
-                string motdHandled = string.Join(",", module.settings.Arma3.Motd.Split(Environment.NewLine).Select(l => $"\t\"{l}\",").ToArray());
+                string motdHandled = string.Join(",", module.settings.Arma3.Motd.Split(Environment.NewLine).Select(l => $"\t\"{l}\"").ToArray());
                 string configReplace = cfg.MergeMembersIntoFormat(new
                 {
                     ServerName = module.settings.Arma3.ServerName,

@@ -122,9 +122,9 @@ namespace PicoRCON
                 return;
             }
 
-            if (!int.TryParse(split[1], out int port) || port < 1 || port > 65536)
+            if (!int.TryParse(split[1], out int port) || port < 1 || port > 65535)
             {
-                WriteLine($"'{port}' is not a valid port number.");
+                WriteLine($"'{split[1]}' is not a valid port number.");
                 return;
             }
 
@@ -153,6 +153,7 @@ namespace PicoRCON
                     return;
                 }
 
+                if (Client.Connected) return;
                 WriteLine("Login to " + host + " Failed (bad password)");
                 Client.Disconnect();
             }
@@ -314,6 +315,7 @@ namespace PicoRCON
 
                 default:
                     WriteLine("Unrecognised protocol '" + protocol + "' - Valid options are source, telnet, battleye, webrcon, quake, amp and ampsecure.");
+                    if (Client != null) Client.RConDataReceived += Client_DataReceived;
                     return;
             }
 

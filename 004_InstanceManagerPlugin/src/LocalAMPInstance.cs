@@ -65,8 +65,8 @@ namespace InstanceManagerPlugin
 		public string ResolvedPath {
 			get {
 				switch (this.ReferenceInstanceManager?.Platform.OS) {
-					case PlatformID.Unix:
-						return ModuleShared.Utilities.ResolveSymbolicLinks(this.Path);
+					case SupportedOS.Linux:
+						return NativeMethods.ResolveSymbolicLinks(this.Path);
 					default:
 						return this.Path;
 				}

@@ -20,7 +20,7 @@ namespace InstanceManagerPlugin
 		[DllImport(LIBC)]
 		internal static extern int getegid();
 
-		[DllImport(LIBC, SetLastError = true, CharSet = CharSet.Unicode, BestFitMapping = true)]
+		[DllImport(LIBC, SetLastError = true, CharSet = CharSet.Ansi, BestFitMapping = true)]
 		static extern long readlink (
 			string path,
 			byte[] buf,

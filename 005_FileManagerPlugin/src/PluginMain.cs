@@ -109,6 +109,26 @@ namespace FileManagerPlugin
 			}
 		private int HandleCat(string[] args, SshConsole console, ServerSession session)
 		{
+			if (!(session.Context is IWebSession userSession) || !userSession.HasPermission(WebMethods.FileManagerPermissions.DownloadFiles))
+			{
+				return -1;
+			}
+			if (args.Length < 1)
+			{
+				console.WriteLine("Filename required.");
+				return 1;
+			}
+			AMPSession.Current = userSession;
+			FileInfo file = this.vfs.GetFile(console.CurrentPath.Substring(1) + "/" + args.FirstOrDefault<string>(), false);
+			if (file == null || !file.Exists)
+			{
+				console.WriteLine("No such file.");
+				return 1;
+			}
+			foreach (string line in File.ReadLines(file.FullName))
+			{
+				console.WriteLine(line);
+			}
 			return 0;
 		}
 		private int HandleUnzip(string[] args, SshConsole info, ServerSession serverSession)

@@ -29,7 +29,7 @@ namespace ModuleShared
 
     public enum ApplicationState
     {
-        Undefined = -1, Offline = 0, Ready = 5, Starting = 10, PreparingForLaunch = 15, Running = 20,
+        Undefined = -1, Offline = 0, Starting = 10, PreparingForLaunch = 15, Running = 20, Ready = Running,
         Stopping = 30, Restarting = 40, Updating = 50, Sleeping = 60, Failed = 100
     }
 
@@ -105,6 +105,7 @@ namespace ModuleShared
             handlers = GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .Select(m => (m, a: m.GetCustomAttribute<MessageHandlerAttribute>()))
                 .Where(p => p.a != null)
+                .OrderBy(p => p.a.Order)
                 .Select(p => (new Regex(p.a.Pattern, p.a.Options), p.m)).ToList();
         }
 

@@ -29,7 +29,14 @@ namespace GSMyAdmin
     /// <summary>Keeps each SettingStore as JSON in a file named after its type in the working directory.</summary>
     public class JsonConfigSerializer : IConfigSerializer
     {
-        private static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace, Formatting = Formatting.Indented };
+        private static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace, Formatting = Formatting.Indented, Converters = { new IPAddressConverter() } };
+
+        /// <summary>Keeps an IP address setting as its text.</summary>
+        private class IPAddressConverter : JsonConverter<System.Net.IPAddress>
+        {
+            public override void WriteJson(JsonWriter writer, System.Net.IPAddress value, JsonSerializer serializer) => writer.WriteValue(value?.ToString());
+            public override System.Net.IPAddress ReadJson(JsonReader reader, Type objectType, System.Net.IPAddress existingValue, bool hasExistingValue, JsonSerializer serializer) => reader.Value == null ? null : System.Net.IPAddress.Parse((string)reader.Value);
+        }
 
         public static string FileFor(Type StoreType) => Path.GetFullPath(StoreType.Name + ".json");
 

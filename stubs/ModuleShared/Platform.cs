@@ -45,7 +45,9 @@ namespace ModuleShared
         void Error(string message);
         void ConsoleOutput(string message);
         void WriteException(Exception ex);
+        void WriteExceptionDebug(Exception ex) => Debug(ex?.ToString());
         void Debug(FormattableString message) => Debug(message.ToString());
+        void Developer(FormattableString message) => Developer(message.ToString());
         void Info(FormattableString message) => Info(message.ToString());
         void Notice(FormattableString message) => Notice(message.ToString());
         void Warning(FormattableString message) => Warning(message.ToString());
@@ -116,8 +118,9 @@ namespace ModuleShared
         public string CustomFieldType { get; set; }
         public object DefaultValue { get; set; }
         public int ValType { get; set; }
-        public int Range { get; set; } = 1;
+        public int ValueRange { get; set; } = 1;
         public string RelatedSetting { get; set; }
+        public bool IsObsoleted { get; set; }
         public string Endpoint { get; set; }
         public string EndpointURI { get; set; }
     }

@@ -74,6 +74,12 @@ namespace ModuleShared
             return Result.Success;
         }
 
+        public static bool Match(this string Input, Regex Pattern, out Match Result)
+        {
+            Result = Pattern.Match(Input ?? "");
+            return Result.Success;
+        }
+
         public static string RegexReplace(this string Input, string Pattern, string Replacement) => Regex.Replace(Input, Pattern, Replacement);
 
         public static RawString RawString(this string Input) => new RawString(Input);
@@ -141,5 +147,14 @@ namespace ModuleShared
         }
 
         public static void BufferedCopyTo(this Stream Source, Stream Target, int BufferSize = 81920) => Source.CopyTo(Target, BufferSize);
+
+        /// <summary>Extracts every entry into Target, raising the zip's ExtractProgress events (a handler may cancel an entry, which stops the extraction).
+        /// It is done when this returns, as callers dispose the zip right after; errors are thrown to the caller. Ends the task if no handler did.</summary>
+        public static Task ExtractAllAsync(this Ionic.Zip.ZipFile Zip, string Target, Ionic.Zip.ExtractExistingFileAction Action, RunningTask Task)
+        {
+            Zip.ExtractAll(Target, Action);
+            if (Task.State == TaskState.Running) { Task.End(TaskState.Completed); }
+            return System.Threading.Tasks.Task.CompletedTask;
+        }
     }
 }

@@ -88,6 +88,12 @@ namespace ModuleShared
         }
     }
 
+    /// <summary>Permission checks outside an API call (e.g. a login through SFTP).</summary>
+    public static class RequiresPermissions
+    {
+        public static bool? CalculatePermissionState(object Permission, IEnumerable<string> Permissions) => RequiresPermissionsAttribute.CalculatePermissionState(Permission, Permissions);
+    }
+
     public interface IWebSession
     {
         Guid SessionID { get; }
@@ -97,6 +103,8 @@ namespace ModuleShared
         Guid? RemoteAuthToken { get; }
         bool HasPermission(object Permission);
         bool? PermissionState(object Permission);
+        /// <summary>The request that opened the session (an API call, or a login through another channel such as SFTP).</summary>
+        m.Http.IHttpRequest OriginRequest => null;
     }
 
     /// <summary>An API session: the user and their permission nodes. Current is the session of the running API call.</summary>
@@ -110,6 +118,7 @@ namespace ModuleShared
         public string Username { get; set; } = "";
         public List<string> Permissions { get; set; } = new List<string>();
         public Guid? RemoteAuthToken { get; set; }
+        public m.Http.IHttpRequest OriginRequest { get; set; }
 
         public bool? PermissionState(object Permission) => RequiresPermissionsAttribute.CalculatePermissionState(Permission, Permissions);
         public bool HasPermission(object Permission) => PermissionState(Permission) == true;
@@ -126,6 +135,7 @@ namespace ModuleShared
     {
         public string Data { get; set; }
         public JSONRawResponse(string Data) { this.Data = Data; }
+        public JSONRawResponse(object Value) : this(Newtonsoft.Json.JsonConvert.SerializeObject(Value)) { }
     }
 
     public class ErrorResponse
@@ -133,6 +143,8 @@ namespace ModuleShared
         public string Title { get; set; }
         public string Message { get; set; }
         public string StackTrace { get; set; }
+        public ErrorResponse() { }
+        public ErrorResponse(string Title, string Message) { this.Title = Title; this.Message = Message; }
     }
 
     /// <summary>A string that is logged or shown as it is.</summary>
