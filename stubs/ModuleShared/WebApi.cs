@@ -58,13 +58,17 @@ namespace ModuleShared
         public OptionalPermissionsAttribute(params object[] Permissions) { this.Permissions = Permissions; }
     }
 
-    /// <summary>The permission a method needs; a node is "Part.Enum.Value", and "*" grants all.</summary>
+    /// <summary>The permission a method needs (see RequiresPermissions for how it is checked).</summary>
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public class RequiresPermissionsAttribute : Attribute
     {
         public object Permission;
         public RequiresPermissionsAttribute(object Permission) { this.Permission = Permission; }
+    }
 
+    /// <summary>Permission checks: a node is "Part.Enum.Value", and "*" grants all.</summary>
+    public static class RequiresPermissions
+    {
         public static string NodeName(object Permission)
         {
             if (Permission is Enum e)
@@ -86,12 +90,6 @@ namespace ModuleShared
             if (list.Any(Grants)) { return true; }
             return null;
         }
-    }
-
-    /// <summary>Permission checks outside an API call (e.g. a login through SFTP).</summary>
-    public static class RequiresPermissions
-    {
-        public static bool? CalculatePermissionState(object Permission, IEnumerable<string> Permissions) => RequiresPermissionsAttribute.CalculatePermissionState(Permission, Permissions);
     }
 
     public interface IWebSession
@@ -120,7 +118,7 @@ namespace ModuleShared
         public Guid? RemoteAuthToken { get; set; }
         public m.Http.IHttpRequest OriginRequest { get; set; }
 
-        public bool? PermissionState(object Permission) => RequiresPermissionsAttribute.CalculatePermissionState(Permission, Permissions);
+        public bool? PermissionState(object Permission) => RequiresPermissions.CalculatePermissionState(Permission, Permissions);
         public bool HasPermission(object Permission) => PermissionState(Permission) == true;
     }
 
