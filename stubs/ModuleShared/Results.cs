@@ -35,7 +35,7 @@ namespace ModuleShared
         public ActionResult(bool Status, T Result, string Reason = null) : base(Status, Reason) { this.Result = Result; }
 
         public static new ActionResult<T> Failure => new ActionResult<T>(false, default);
-        public static ActionResult<T> Success(T Result) => new ActionResult<T>(Result);
+        public static new ActionResult<T> Success(T Result) => new ActionResult<T>(Result);
         public static new ActionResult<T> FailureReason(string Reason) => new ActionResult<T>(false, default, Reason);
 
         public static implicit operator ActionResult<T>(T Result) => new ActionResult<T>(Result);
