@@ -12,6 +12,8 @@ using GSMyAdmin;
 using ModuleShared;
 using Xunit;
 
+using static Tests.TestHelpers;
+
 namespace Tests
 {
     // Arma3Module as the host joins it (ModuleMain with the host services, a Steamcmdhelper feature, Init, PostInit),
@@ -204,21 +206,6 @@ namespace Tests
             Peer.Send(data, data.Length, to);
         }
 
-        static void WriteScript(string path, string text)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        }
 
-        static async Task Until(Func<bool> condition, int seconds = 20)
-        {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                await Task.Delay(50);
-            }
-            Assert.True(condition());
-        }
     }
 }

@@ -13,6 +13,8 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
+using static Tests.TestHelpers;
+
 namespace Tests
 {
     // GenericModule as the host joins it (ModuleMain, Init, PostInit, WebMethods called by name), on a configuration and manifests
@@ -85,15 +87,7 @@ namespace Tests
 
         Task StateIs(ApplicationState state) => Until(() => App.State == state);
 
-        static async Task Until(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(15);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out");
-                await Task.Delay(50);
-            }
-        }
+        static Task Until(Func<bool> condition) => TestHelpers.Until(condition, 15);
 
         static int FreeUdpPort()
         {
@@ -242,8 +236,7 @@ namespace Tests
             var config = Config(",'UpdateSources':[{'UpdateSource':'SteamCMD','UpdateSourceData':'1007'}],'PreStartStages':[{'UpdateSource':'SteamCMD','UpdateSourceData':'1008'}]");
             if (!File.Exists(Path.Combine(Bin, "steamcmd")))
             {
-                File.WriteAllText(Path.Combine(Bin, "steamcmd"), Steamcmd);
-                File.SetUnixFileMode(Path.Combine(Bin, "steamcmd"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+                WriteScript(Path.Combine(Bin, "steamcmd"), Steamcmd);
             }
             var path = Environment.GetEnvironmentVariable("PATH");
             if (!path.Contains(Bin))

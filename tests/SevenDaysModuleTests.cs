@@ -13,6 +13,8 @@ using ModuleShared;
 using SevenDaysModule;
 using Xunit;
 
+using static Tests.TestHelpers;
+
 namespace Tests
 {
     // Runs after the parallel test classes: it puts its own stand-in steamcmd first on PATH.
@@ -288,20 +290,6 @@ namespace Tests
             catch (Exception e) when (e is ObjectDisposedException || e is SocketException) { }
         }
 
-        static void WriteScript(string path, string text)
-        {
-            File.WriteAllText(path, text);
-            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        }
 
-        static async Task Until(Func<bool> condition, int seconds = 20)
-        {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                await Task.Delay(50);
-            }
-            Assert.True(condition());
-        }
     }
 }
