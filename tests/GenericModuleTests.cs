@@ -228,6 +228,11 @@ namespace Tests
             App.Stop();
             await StateIs(ApplicationState.Offline);
             Assert.Equal(2, Console.Count(l => l == "Shutting down"));
+
+            // an unreadable settings manifest: the server starts with no settings on its command line
+            Load(Config(), "[{broken");
+            await StartRunning();
+            Assert.EndsWith("\n-port 27015\n", Read("args.txt"));
         }
 
         [Fact]

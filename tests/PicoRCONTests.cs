@@ -53,6 +53,12 @@ namespace Tests
 
                 Pico.Send("/disconnect");
                 Pico.Expect("Disconnnected.");
+                // quick reconnects: each logs in while the last connection's read loop is still ending
+                for (int i = 0; i < 20; i++)
+                {
+                    Pico.Send("connect " + Server + " secret");
+                    Pico.Send("/disconnect");
+                }
                 Pico.Send("quit");
                 Assert.Equal(0, Pico.Exit());
                 Assert.DoesNotContain("Failed", Pico.Output);

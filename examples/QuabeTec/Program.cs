@@ -20,10 +20,9 @@ namespace QuabeTecExample
                 return 2;
             }
 
-            var Licencing = new Licencing(Convert.FromBase64String(File.ReadAllText(args[0]).Trim()));
-
             try
             {
+                var Licencing = new Licencing(Convert.FromBase64String(File.ReadAllText(args[0]).Trim()));
                 switch (args[1])
                 {
                     case "check":
@@ -41,14 +40,16 @@ namespace QuabeTecExample
                             Console.WriteLine("no licence known");
                         return 0;
                     case "requery" when args.Length == 3:
-                        Console.WriteLine(await Licencing.Requery(int.Parse(args[2])) ? "true" : "false: refused, licence file removed");
+                        // As a program does: read the licence (and its activation) from the licence file, then requery it
+                        Console.WriteLine(!Licencing.CheckActivationState(out _) ? "false: no valid licence in licence.dat"
+                            : await Licencing.Requery(int.Parse(args[2])) ? "true" : "false: refused, licence file removed");
                         return 0;
                     case "hash":
                         Console.WriteLine(Licencing.GetPreferredMachineHash());
                         return 0;
                 }
             }
-            catch (ArgumentException ex)
+            catch (Exception ex) when (ex is ArgumentException || ex is FormatException)
             {
                 Console.Error.WriteLine(ex.Message);
                 return 1;

@@ -22,6 +22,7 @@ namespace AMPHost
         static readonly List<object> parts = new List<object>();
         static readonly List<WebMethodsBase> apis = new List<WebMethodsBase>();
         static readonly List<SettingStore> stores = new List<SettingStore>();
+        static readonly AMPSession session = new AMPSession { Username = "admin", Source = "AMPHost", Permissions = new List<string> { "*" } };
         static IApplicationWrapper app;
 
         public static async Task<int> Main(string[] args)
@@ -66,7 +67,7 @@ namespace AMPHost
                 }
             }, null, 60000, 60000);
 
-            Console.WriteLine($"{app.ModuleName} loaded ({app.ApplicationName}, {app.State}). Commands: start, stop, restart, kill, update, sleep, console <text>, users, api <Method> <json>, set <Node> <value>, action <name>, feature <Type>.<Method> <json>, quit");
+            Console.WriteLine($"{app.ModuleName} loaded ({app.ApplicationName}, {app.State}). Commands: start, stop, restart, kill, update, sleep, console <text>, users, api <Method> <json>, set <Node> <value>, action <name>, feature <Type>.<Method> <json>, remote <name> <url>, quit");
             string line;
             while ((line = await Console.In.ReadLineAsync()) != null && line.Trim() != "quit")
             {
@@ -125,6 +126,7 @@ namespace AMPHost
                     Print(await Call(feature, feature.GetType().GetMethods().First(m => m.Name == names[1]), Arg(2)));
                     break;
                 case "set": Set(Arg(1), Arg(2)); break;
+                case "remote": features.RegisterFeature(new InstanceManagerPlugin.RemoteInstanceManager(log, tasks, Arg(1), new Uri(Arg(2)))); break;
                 case "action":
                     var actions = parts.Concat(apis).Append(app).OfType<ICustomUserActions>().SelectMany(a => a.CustomActions);
                     ((IHasWriteableConsole)app).WriteLine(actions.First(a => a.Key == rest).Value);
@@ -133,10 +135,10 @@ namespace AMPHost
             }
         }
 
-        /// <summary>Calls a method with the JSON object's members as its named arguments, as an API call of a user with all permissions.</summary>
+        /// <summary>Calls a method with the JSON object's members as its named arguments, as an API call of the host's one user, who has all permissions.</summary>
         static async Task<object> Call(object target, MethodInfo method, string json)
         {
-            AMPSession.Current = new AMPSession { Username = "admin", Source = "AMPHost", Permissions = new List<string> { "*" } };
+            AMPSession.Current = session;
             var args = JObject.Parse(string.IsNullOrWhiteSpace(json) ? "{}" : json);
             var values = method.GetParameters().Select(p => args.TryGetValue(p.Name, StringComparison.OrdinalIgnoreCase, out var v) ? v.ToObject(p.ParameterType)
                 : p.HasDefaultValue ? p.DefaultValue : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null);
@@ -168,13 +170,14 @@ namespace AMPHost
             field.SetValue(section, parsed);
             store.OnSettingModified(node, old, parsed);
             config.Save(store);
-            Console.WriteLine($"{node} = {JsonConvert.SerializeObject(parsed)}");
+            Console.WriteLine($"{node} = {JsonConvert.SerializeObject(parsed, JsonConfigSerializer.Settings)}");
         }
 
         static object Parse(string value, Type type)
         {
-            try { return JToken.Parse(value).ToObject(type); }
-            catch (JsonReaderException) { return new JValue(value).ToObject(type); }
+            var serializer = JsonSerializer.Create(JsonConfigSerializer.Settings);
+            try { return JToken.Parse(value).ToObject(type, serializer); }
+            catch (JsonReaderException) { return new JValue(value).ToObject(type, serializer); }
         }
 
         static void Print(object result)

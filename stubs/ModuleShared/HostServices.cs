@@ -29,7 +29,7 @@ namespace GSMyAdmin
     /// <summary>Keeps each SettingStore as JSON in a file named after its type in the working directory.</summary>
     public class JsonConfigSerializer : IConfigSerializer
     {
-        private static readonly JsonSerializerSettings settings = new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace, Formatting = Formatting.Indented, Converters = { new IPAddressConverter() } };
+        public static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace, Formatting = Formatting.Indented, Converters = { new IPAddressConverter() } };
 
         /// <summary>Keeps an IP address setting as its text.</summary>
         private class IPAddressConverter : JsonConverter<System.Net.IPAddress>
@@ -46,14 +46,16 @@ namespace GSMyAdmin
             var file = FileFor(typeof(T));
             if (File.Exists(file))
             {
-                JsonConvert.PopulateObject(File.ReadAllText(file), store, settings);
+                var text = File.ReadAllText(file);
+                JsonConvert.DeserializeObject<T>(text, Settings); // a file that doesn't parse throws here and leaves the store as it was
+                JsonConvert.PopulateObject(text, store, Settings);
             }
             return store;
         }
 
         public void Save(SettingStore Store, string Name = "")
         {
-            File.WriteAllText(FileFor(Store.GetType()), JsonConvert.SerializeObject(Store, settings));
+            File.WriteAllText(FileFor(Store.GetType()), JsonConvert.SerializeObject(Store, Settings));
         }
     }
 

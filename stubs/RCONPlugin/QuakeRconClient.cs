@@ -49,6 +49,7 @@ namespace RCONPlugin
 
         private async Task ReadLoop(UdpClient Udp)
         {
+            var login = this.login; // this connection's login: a quick reconnect sets a new one while this loop ends
             try
             {
                 while (true)

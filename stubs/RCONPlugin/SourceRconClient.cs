@@ -105,6 +105,7 @@ namespace RCONPlugin
 
         private async Task ReadLoop(TcpClient Tcp)
         {
+            var login = this.login; // this connection's login: a quick reconnect sets a new one while this loop ends
             try
             {
                 var stream = Tcp.GetStream();
