@@ -222,7 +222,7 @@ namespace GenericModule
 				return ActionResult.FailureReason($"No executable is configured for {os}.");
 			}
 
-			var commandLine = (module.DynamicSettingSpecs ?? Enumerable.Empty<DynamicSettingSpec>()).Where(s => s.IncludeInCommandLine)
+			var commandLine = module.DynamicSettingSpecs.Where(s => s.IncludeInCommandLine)
 				.Select(s => string.Format(app.CommandLineParameterFormat, s.ParamFieldName, app.GetValue(s, os)))
 				.Prepend(app.GetTemplatedValue(app.CommandLineArgs, os))
 				.Where(a => !string.IsNullOrWhiteSpace(a));

@@ -103,6 +103,7 @@ namespace GenericModule
 				{
 					log.Error((FormattableString)$"unable to read settings manifest file.");
 					log.WriteException(e);
+					DynamicSettingSpecs ??= Enumerable.Empty<DynamicSettingSpec>();
 				}
 			}
 			else
