@@ -20,18 +20,18 @@ namespace Tests
     // with a stand-in steamcmd on PATH, a stand-in arma3server script and a BattlEye RCON peer on 127.0.0.1.
     public class Arma3ModuleTests : IDisposable
     {
-        // Installs a server that waits; markers in its working directory make it fail or take long.
+        // Installs a server that waits, after half a second (so the update is seen under way); markers in its working directory make it fail or take long.
         const string Steamcmd = "#!/bin/sh\n# stand-in for Valve's steamcmd: +force_install_dir DIR +login anonymous +app_update ID validate +quit\n" +
             "echo 'Steam Console Client (stand-in)'\n" +
             "if [ -f fail ]; then echo \"ERROR! Failed to install app '$6' (No subscription)\"; exit 8; fi\n" +
-            "if [ -f slow ]; then sleep 30; fi\n" +
+            "if [ -f slow ]; then sleep 30; else sleep 0.5; fi\n" +
             "echo ' Update state (0x61) downloading, progress: 42.00 (420 / 1000)'\n" +
             "printf '#!/bin/sh\\nexec sleep 60\\n' > \"$2/arma3server\"; chmod +x \"$2/arma3server\"\n" +
             "echo \"Success! App '$6' fully installed.\"\n";
 
         // Notes its arguments, prints two joins (one verified), then runs until the RCON peer leaves a "stop" file.
         const string Server = "#!/bin/sh\n# stand-in for arma3server\necho \"$@\" >> starts.txt\n" +
-            "echo 'Player #0 Bob (127.0.0.1:2304) connected'\necho 'Verified GUID (0123abcd) of player #0 Bob'\necho 'Player #1 Ann (127.0.0.1:2305) connected'\n" +
+            "echo 'Player #0 Bob (127.0.0.1:2304) connected'\necho 'Verified GUID (0123abcd) of player #0 Bob'\necho 'Player #1 Ann (2) (127.0.0.1:2305) connected'\n" +
             "while [ ! -f stop ]; do sleep 0.1; done\nrm stop\n";
 
         static readonly string Bin = Directory.CreateTempSubdirectory("arma3-bin-").FullName;
@@ -143,7 +143,7 @@ namespace Tests
             Api.GetType().GetMethod("KickUserById").Invoke(Api, new object[] { "0123abcd" });
             await Until(() => Commands.Count == 4 && leaves.Contains("Bob"));
             Assert.Equal(new[] { "", "ban 0", "kick 0", "say -1 hello" }, Commands.Order());
-            Assert.Equal("Ann", Assert.Single(App.Users).Name);
+            Assert.Equal("Ann (2)", Assert.Single(App.Users).Name);
 
             // Restart: #shutdown over RCON, the server exits and is started again; Kill stops it and the exit clears the users
             settings.RCONConnectionDelay = 3000;
@@ -153,6 +153,26 @@ namespace Tests
             App.Kill();
             await Until(() => App.State == ApplicationState.Offline);
             Assert.Empty(App.Users);
+        }
+
+        [Fact]
+        public async Task StopBeforeRconIsUpEndsTheServerAndItStaysOffline()
+        {
+            var dir = Path.Combine(Root, "233780");
+            WriteScript(Path.Combine(dir, "arma3server"), Server);
+            _ = Serve(dir);
+            Module.settings.Arma3.RConPort = ((IPEndPoint)Peer.Client.LocalEndPoint).Port;
+            Module.settings.Arma3.RCONConnectionDelay = 100;
+            Assert.True(App.Start().Status);
+
+            // no RCON connection yet to send #shutdown over: the server is ended
+            await Task.Delay(1000);
+            App.Stop();
+            await Until(() => App.State == ApplicationState.Offline);
+            // the RCON setup still under way when the server went does not report it running
+            await Until(() => LoggedIn, 40);
+            await Task.Delay(500);
+            Assert.Equal(ApplicationState.Offline, App.State);
         }
 
         // The server's side of BattlEye RCON: checks the password against the written BattlEye config, acknowledges

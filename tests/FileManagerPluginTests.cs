@@ -146,6 +146,15 @@ namespace Tests
             Assert.Equal("abcdef", Read("sub/app.txt"));
 
             Assert.Equal(Md5("one two"), Api.CalculateFileMD5Sum("sub/up.txt").Result);
+
+            // reads of one file at the same time each get the bytes at their own offset
+            var Big = Enumerable.Range(0, 16 * 65536).Select(i => (byte)(i % 251)).ToArray();
+            File.WriteAllBytes(At("sub/big.bin"), Big);
+            var Reads = Enumerable.Range(0, 300).Select(i => Task.Run(() => (Offset: i % 15 * 65536, Data: Api.ReadFileChunk("sub/big.bin", i % 15 * 65536).Result)));
+            foreach (var (Offset, Data) in await Task.WhenAll(Reads))
+            {
+                Assert.Equal(Big[Offset..(Offset + 65536)], Convert.FromBase64String(Data));
+            }
         }
 
         [Fact]
@@ -185,6 +194,7 @@ namespace Tests
             var Api = Load();
             File.WriteAllText(At("AMPConfig.conf"), "x");
             Assert.Null(Api.GetFile("../outside.txt"));
+            Assert.Null(Api.GetFile(Base + "2/beside.txt")); // a sibling folder whose name begins with the base folder's
             Assert.Empty(Api.GetDirectoryListing(".."));
             Assert.False(Api.CreateDirectory("../made").Status);
             Assert.False(Api.RenameDirectory("sub", "../moved").Status);
@@ -208,7 +218,9 @@ namespace Tests
             Assert.Equal("hello\nworld", Read("out/a.txt"));
 
             MakeZip("sub/evil.zip", "../evil.txt");
-            await Finished(Api.ExtractArchive("sub/evil.zip", "sub"));
+            var Refused = Assert.IsType<RunningTask>(Api.ExtractArchive("sub/evil.zip", "sub"));
+            await Refused.WaitForCompletionAsync().WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Equal(TaskState.Failed, Refused.State);
             Assert.Empty(Directory.GetFiles(Dir, "evil.txt", SearchOption.AllDirectories));
 
             Settings.Security.AllowArchiveOperations = false;
@@ -235,6 +247,8 @@ namespace Tests
 
             Assert.True(Api.SetFile(Url("sub/new.txt"), All, new MemoryStream(Encoding.UTF8.GetBytes("direct"))));
             Assert.Equal("direct", Read("sub/new.txt"));
+            Assert.True(Api.SetFile(Url("sub/a.txt"), All, new MemoryStream(Encoding.UTF8.GetBytes("hi"))));
+            Assert.Equal("hi", Read("sub/a.txt")); // nothing of the longer file it replaced is left
             Settings.Security.RestrictUploadExtensions = true;
             Assert.False(Api.SetFile(Url("sub/new.exe"), All, new MemoryStream(new byte[1])));
             Assert.False(Api.SetFile(Url("sub/new.txt"), new AMPSession(), new MemoryStream(new byte[1])));

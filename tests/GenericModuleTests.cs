@@ -102,7 +102,7 @@ namespace Tests
                     "'PreStartStages':[{'UpdateSourceArch':'ARM'}]"),
                 "[{'FieldName':'Id','DefaultValue':'{{newGuid()}}'},{'FieldName':'Pin','DefaultValue':'{{randomDigits(5)}}'},{'FieldName':'$MaxUsers','DefaultValue':''}," +
                     "{'FieldName':'PvP','InputType':'checkbox','DefaultValue':'True','ParamFieldName':'game.pvp','Special':'port {{$ApplicationPort1}}'}]",
-                "[{'ConfigFile':'a.properties'},{'ConfigFile':'b.json','Importable':true},{'ConfigFile':'c.ini','Importable':true},{'ConfigFile':'d.xml'}]");
+                "[{'ConfigFile':'a.properties'},{'ConfigFile':'b.json','Importable':true},{'ConfigFile':'c.ini','Importable':true},{'ConfigFile':'d.xml'},{'ConfigFile':'noext'}]");
 
             Assert.Equal(new[] { ("ApplicationPort1", 27015), ("RemoteAdminPort", 27020) }, Settings.Ports.Select(p => (p.Ref, p.Port)));
             Assert.Contains("Info: 2 Legacy ports migrated.", Logger.Lines);
@@ -117,7 +117,7 @@ namespace Tests
             Assert.Equal("Pin", specs["Pin"].ParamFieldName);
             Assert.Equal(25, Settings.MaxUsers);
 
-            Assert.Equal(new[] { "kvp", "jsonkvp", "ini", "xml" }, Module.MetaConfigFiles.Select(f => f.ConfigType));
+            Assert.Equal(new[] { "kvp", "jsonkvp", "ini", "xml", "" }, Module.MetaConfigFiles.Select(f => f.ConfigType));
             Assert.Equal(new[] { ".json", ".ini" }, Module.settings.Meta.ImportableExtensions);
             Assert.True(Directory.Exists(Path.Combine(Dir, "root")));
         }
@@ -136,7 +136,7 @@ namespace Tests
                     "{'FieldName':'Slots','ParamFieldName':'slots','DefaultValue':'8'}]",
                 "[{'ConfigFile':'written.ini','Subsections':[{'Heading':'Server','SettingMappings':{'Name':'ServerName','Port':'$ApplicationPort1'}}]}," +
                     "{'ConfigFile':'written.cfg','ConfigType':'kvp','ConfigFormat':'{0} = {1}','Subsections':[{'SettingMappings':{'motd':'Motd'}}]}," +
-                    "{'ConfigFile':'written.json','Subsections':[{'SettingMappings':{'slots':'Slots'}}]},{'ConfigFile':'merged.json','ConfigType':'json','AutoMap':true}," +
+                    "{'ConfigFile':'written.json','Subsections':[{'SettingMappings':{'slots':'Slots','name':'ServerName'}}]},{'ConfigFile':'merged.json','ConfigType':'json','AutoMap':true}," +
                     "{'ConfigFile':'merged.ini','AutoMap':true},{'ConfigFile':'merged.xml','AutoMap':true},{'ConfigFile':'merged.properties','AutoMap':true}," +
                     "{'ConfigFile':'templated.cfg','ConfigType':'template','ConfigFileTemplate':'" + Dir + "/template.txt','AutoMap':true}]");
 
@@ -145,7 +145,7 @@ namespace Tests
             Assert.Equal("New Name", JObject.Parse(File.ReadAllText(ConfigFile))["App"]["AppSettings"]["ServerName"]);
             Assert.Equal("[Server]\nName=New Name\nPort=27015\n", Read("written.ini"));
             Assert.Equal("motd = hello\n", Read("written.cfg"));
-            Assert.Equal("{\n\t\"slots\":\"8\"\n}\n", Read("written.json"));
+            Assert.Equal("{\n\t\"slots\":\"8\",\n\t\"name\":\"New Name\"\n}\n", Read("written.json"));
             Assert.True(JToken.DeepEquals(JObject.Parse("{'Server':{'Name':'New Name'},'slots':8,'motd':'hello','other':true}"), JObject.Parse(Read("merged.json"))));
             Assert.Equal("# comment\n[Server]\nName=New Name\nOther=1\n", Read("merged.ini"));
             Assert.Equal("<motd>hello</motd>", Read("merged.xml"));
@@ -164,7 +164,7 @@ namespace Tests
         public async Task ImportConfigReloadAndUserActions()
         {
             Load(Config(),
-                "[{'FieldName':'ServerName','ParamFieldName':'Server.Name','DefaultValue':'Mine'},{'FieldName':'Motd','ParamFieldName':'/config/motd','DefaultValue':'hi'}]",
+                "[{'FieldName':'ServerName','ParamFieldName':'Server.Name','DefaultValue':'Mine'},{'FieldName':'Motd','ParamFieldName':'/config/motd'}]",
                 "[{'ConfigFile':'server.ini','Importable':true},{'ConfigFile':'sub/config.xml','Importable':true},{'ConfigFile':'other.ini'}]");
             Put("server.ini", "[Server]\nName=From File\n");
             Put("other.ini", "[Server]\nName=Not Importable\n");
@@ -257,6 +257,18 @@ namespace Tests
             await StateIs(ApplicationState.Offline);
             Assert.Contains(((IHasReadableConsole)App).GetEntries(), e => e.Source == "SteamCMD" && e.Contents == "Success! App '1007' fully installed.");
 
+            // a stage that throws (its install folder can't be made) fails the update
+            File.WriteAllText(Path.Combine(Dir, "root", "1009"), "");
+            Settings.UpdateSources[0].UpdateSourceData = "1009";
+            task = App.Update();
+            await task.WaitForCompletionAsync().WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Equal(TaskState.Failed, task.State);
+            await StateIs(ApplicationState.Failed);
+            Settings.PreStartStages[0].UpdateSourceData = "1009";
+            Assert.True(App.Start().Status);
+            await StateIs(ApplicationState.Failed);
+            Settings.PreStartStages[0].UpdateSourceData = "1008";
+
             await StartRunning();
             Assert.Contains("Success! App '1008' fully installed.", Console);
             Assert.True(Directory.Exists(Path.Combine(Dir, "root", "1008")));
@@ -286,6 +298,12 @@ namespace Tests
             Assert.True(App.Sleep().Status);
             await StateIs(ApplicationState.Offline);
             Assert.Contains(Logger.Lines, l => l.StartsWith("Warning: Unable to sleep"));
+
+            // a sleep already listening is not started again
+            var sleep = new UniversalSleep(IPAddress.Loopback, 0, FreeUdpPort(), GenericModuleConfig.SleepWakeupModes.OnUDPPacket, Logger);
+            Assert.True(sleep.Sleep().Status);
+            Assert.Equal("Sleep is already running.", sleep.Sleep().Reason);
+            sleep.Stop();
         }
 
         [Fact]
@@ -305,6 +323,7 @@ namespace Tests
                 peer.Dispose();
             });
             Load(SleepConfig("OnSteamQuery", FreeUdpPort(), queryPort));
+            Settings.UniversalSleepApplicationUDPPort = ""; // the query port alone
             await StartRunning();
             await answered.WaitAsync(TimeSpan.FromSeconds(15));
             byte[] withChallenge = [0xFF, 0xFF, 0xFF, 0xFF, 0x54, .. "Source Engine Query\0"u8, 1, 2, 3, 4];

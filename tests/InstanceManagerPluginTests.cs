@@ -148,7 +148,7 @@ namespace Tests
             var one = LoadOne(new Dictionary<string, string> { [Net + "IP"] = "127.0.0.1", [Net + "Port"] = "2400" });
             await one.ModifyCustomFirewallRule(one.InstanceID, 7777, 1, PortProtocol.UDP, "Extra", true);
             var ports = one.GetPortUsage().Where(Mine).ToList();
-            Assert.Equal(new[] { "2400-2404 UDP", "27015 TCP", "9999 TCP", "7777 UDP" }, ports.Select(p => p.ToString()));
+            Assert.Equal(new[] { "2400-2403 UDP", "27015 TCP", "9999 TCP", "7777 UDP" }, ports.Select(p => p.ToString()));
             Assert.Equal((true, IPAddress.Loopback, Net + "Port"), (ports[0].Verified, ports[0].AssociatedAddress, ports[0].ProvisionNodeName));
             Assert.False(ports[1].Verified);
 
@@ -157,7 +157,7 @@ namespace Tests
 
             one.DeploymentArgs[Net + "Ports"] = JsonConvert.SerializeObject(new[] { new PortRequirement { Ref = "web", Name = "Web", Port = 8081 } });
             one.SetPortUsage(new Dictionary<string, int> { [Net + "Port"] = 2500, [Net + "Ports.$web"] = 8090 });
-            Assert.Equal(new[] { "2500-2504 UDP", "27015 TCP", "7777 UDP", "8090 TCP" }, one.GetPortUsage().Where(Mine).Select(p => p.ToString()));
+            Assert.Equal(new[] { "2500-2503 UDP", "27015 TCP", "7777 UDP", "8090 TCP" }, one.GetPortUsage().Where(Mine).Select(p => p.ToString()));
         }
 
         [Fact]

@@ -134,6 +134,62 @@ namespace Tests
                 Assert.Equal(0, Pico.Exit());
                 Assert.True(SpinWait.SpinUntil(() => Commands.Contains("say hi"), 10000));
             }
+
+            // a command that can't be sent is a failure to the caller
+            using (var Pico = new Pico("send", "bogus", Server, "secret", "say", "hi"))
+            {
+                Assert.Equal(1, Pico.Exit());
+                Assert.Contains("Unrecognised protocol 'bogus'", Pico.Output);
+            }
+            using (var Pico = new Pico("send", "source", Server, "wrong", "say", "no"))
+            {
+                Assert.Equal(1, Pico.Exit());
+                Assert.Contains("Failed (bad password)", Pico.Output);
+            }
+        }
+
+        [Fact]
+        public void EndOfInputEndsTheConsole()
+        {
+            using (var Pico = new Pico())
+            {
+                Pico.Send("help");
+                Pico.Expect("PicoRCON Help:");
+                Pico.Close();
+                Assert.Equal(0, Pico.Exit());
+            }
+        }
+
+        [Fact]
+        public void WaitResponseWithAnotherProtocolStillSends()
+        {
+            // a telnet console on 127.0.0.1: asks for the password, then notes each line
+            var Telnet = new TcpListener(IPAddress.Loopback, 0);
+            Telnet.Start();
+            var Lines = new ConcurrentQueue<string>();
+            _ = Task.Run(async () =>
+            {
+                using var Client = await Telnet.AcceptTcpClientAsync();
+                var Reader = new StreamReader(Client.GetStream());
+                var Writer = new StreamWriter(Client.GetStream()) { AutoFlush = true };
+                await Writer.WriteAsync("Please enter password:\r\n");
+                await Reader.ReadLineAsync();
+                await Writer.WriteAsync("Logon successful.\r\n");
+                string Line;
+                while ((Line = await Reader.ReadLineAsync()) != null) Lines.Enqueue(Line);
+            });
+            using (var Pico = new Pico())
+            {
+                Pico.Send("protocol telnet");
+                Pico.Send("waitresponse");
+                Pico.Send("connect 127.0.0.1:" + ((IPEndPoint)Telnet.LocalEndpoint).Port + " pw");
+                Pico.Expect("Logon successful.");
+                Pico.Send("lp");
+                Assert.True(SpinWait.SpinUntil(() => Lines.Contains("lp"), 10000), Pico.Output);
+                Pico.Send("/quit");
+                Assert.Equal(0, Pico.Exit());
+            }
+            Telnet.Stop();
         }
 
         private async Task Accept()
@@ -210,6 +266,8 @@ namespace Tests
             public string Output { get { lock (Text) return Text.ToString(); } }
 
             public void Send(string Line) => Process.StandardInput.WriteLine(Line);
+
+            public void Close() => Process.StandardInput.Close();
 
             public void Expect(string Line) => Assert.True(SpinWait.SpinUntil(() => Output.Contains(Line), 15000), "no '" + Line + "' in:\n" + Output);
 

@@ -81,7 +81,15 @@ namespace Arma3Module
             if (State != ApplicationState.Offline)
             {
                 State = andRestart ? ApplicationState.Restarting : ApplicationState.Stopping;
-                WriteLine("#shutdown");
+                if (rcon?.Connected == true)
+                {
+                    WriteLine("#shutdown");
+                }
+                else
+                {
+                    // No RCON connection (yet) to shut it down with
+                    ApplicationProcess?.Kill();
+                }
             }
         }
 
@@ -132,6 +140,11 @@ namespace Arma3Module
         {
             if(State != ApplicationState.Offline && State != ApplicationState.Sleeping)
             {
+                if (rcon?.Connected != true)
+                {
+                    module.log.Warning($"Unable to send '{message}': RCON is not connected.");
+                    return;
+                }
                 System.Threading.Tasks.Task.Run(() =>
                 {
                     return rcon.SendMessage(message);
@@ -264,6 +277,7 @@ namespace Arma3Module
             bool andRestart = State == ApplicationState.Restarting;
             State = ApplicationState.Offline;
             Users.Clear();
+            rcon?.Disconnect();
 
             if (andRestart)
             {
@@ -391,12 +405,14 @@ namespace Arma3Module
                     module.log.Info("RCON connection successful.");
                 }
 
-                State = ApplicationState.Running;
+                if (State == ApplicationState.PreparingForLaunch)
+                    State = ApplicationState.Running;
             }catch(Exception ex)
             {
                 module.log.Warning("RCON connection error, console write unavailable.");
                 module.log.Warning(ex.Message);
-                State = ApplicationState.Running;
+                if (State == ApplicationState.PreparingForLaunch)
+                    State = ApplicationState.Running;
             }
         }
 
@@ -439,7 +455,7 @@ namespace Arma3Module
         #endregion
 
         #region ARMA 3 Events
-        [MessageHandler(@"^Player #(\d+) (.+?) \((.+?):(\d+)\) connected$", 0, System.Text.RegularExpressions.RegexOptions.Compiled)]
+        [MessageHandler(@"^Player #(\d+) (.+) \((.+?):(\d+)\) connected$", 0, System.Text.RegularExpressions.RegexOptions.Compiled)]
         internal bool PlayerJoin(Match match)
         {
             var sessionId = match.Groups[1].Value;

@@ -27,6 +27,7 @@ namespace PicoRCON
                 PrintNewInput();
 
                 string messageReceived = Console.ReadLine();
+                if (messageReceived == null) break; // end of input
                 await ProcessMessage(messageReceived);
             }
         }
@@ -61,10 +62,11 @@ namespace PicoRCON
         private async Task<int> SendAndExit(string protocol, string host, string password, string command)
         {
             ChangeProtocol(protocol);
+            if (Client == null) return 1;
             await ConnectClient(host, password);
             SendToRCON(command);
 
-            return 0;
+            return Client.Connected ? 0 : 1;
         }
 
         private void Client_DataReceived(object sender, IRconPacket e)
@@ -168,7 +170,7 @@ namespace PicoRCON
         {
             if (Client.Connected)
             {
-                if (getresponses)
+                if (getresponses && Client is SourceRconClient) // only source waits for its answer
                 {
                     object tmptransport = Client;
                     var source = tmptransport as SourceRconClient;

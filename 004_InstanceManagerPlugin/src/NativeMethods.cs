@@ -1,3 +1,4 @@
+using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -30,12 +31,13 @@ namespace InstanceManagerPlugin
 			byte[] buf = new byte [4096]; // should be enough!
 			long l = readlink (Pathname, buf, (uint) buf.Length);
 			if (l > 0) {
-				string r = Encoding.ASCII.GetString(buf, 0, (int) l);
+				string r = Encoding.UTF8.GetString(buf, 0, (int) l);
 				// Note - there is a possibility this was a failed resolution attempt.
 				if (string.IsNullOrWhiteSpace(r)) {
 					return Pathname;
 				}
-				return r;
+				// A relative target is relative to the link's own directory
+				return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(Pathname), r));
 			}
 			// Note - there is a possibility this was a failed resolution attempt, so return the original input.
 			return Pathname;

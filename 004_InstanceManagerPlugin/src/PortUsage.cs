@@ -73,7 +73,7 @@ namespace InstanceManagerPlugin
 			return string.Format(
 				"{0} {1}",
 				this.Range > 1
-					? string.Format("{0}-{1}", this.PortNumber, this.PortNumber + this.Range)
+					? string.Format("{0}-{1}", this.PortNumber, this.PortNumber + this.Range - 1)
 					: this.PortNumber.ToString(),
 				this.Protocol
 			);

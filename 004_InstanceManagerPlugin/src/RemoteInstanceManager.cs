@@ -232,7 +232,7 @@ namespace InstanceManagerPlugin
             {
                 added = addedCount,
                 removed = deleted.Count,
-                changed = cachedRemoteInstances.Count - removed.Count()
+                changed = cachedRemoteInstances.Count - addedCount
             });
         }
 
@@ -279,14 +279,16 @@ namespace InstanceManagerPlugin
 
             log.Activity($"Performing bulk extract of {SourceArchive}");
 
+            bool ok = true;
             foreach(var i in cachedRemoteInstances)
             {
                 log.Debug($"Extracting on {i.InstanceName}...");
                 string destinationName = "__VDS__" + i.InstanceName + "/";
 
-                await API.FileManagerPlugin.ExtractArchive(SourceArchive, destinationName);
+                var result = await API.FileManagerPlugin.ExtractArchive(SourceArchive, destinationName);
+                ok = ok && result.Status;
             }
-            return ActionResult.Success;
+            return ActionResult.FromBool(ok);
         }
 
         public async Task<ActionResult<bool>> RefreshInstanceStatuses()

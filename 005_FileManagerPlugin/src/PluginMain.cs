@@ -236,7 +236,7 @@ namespace FileManagerPlugin
 				return 1;
 			}
 			FileInfo file = this.vfs.GetFile(info.CurrentPath.Substring(1) + "/" + args.FirstOrDefault<string>(), false);
-			if (file == null)
+			if (file == null || !file.Exists)
 			{
 				info.WriteLine("No such file.");
 				return 1;

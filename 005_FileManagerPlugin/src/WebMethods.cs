@@ -111,6 +111,9 @@ namespace FileManagerPlugin
 
         StringComparison PlatformPathComparer => _platform == SupportedOS.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
+        // Whether FullPath is Dir itself or lies below it (a sibling whose name begins with Dir's name is not)
+        bool IsInside(string FullPath, string Dir) => (Path.TrimEndingDirectorySeparator(FullPath) + Path.DirectorySeparatorChar).StartsWith(Path.TrimEndingDirectorySeparator(Dir) + Path.DirectorySeparatorChar, PlatformPathComparer);
+
         bool MayAccessFileOrPath(string FileOrPath)
         {
             // Check for insecure path functions
@@ -136,11 +139,11 @@ namespace FileManagerPlugin
             }
 
             // Permit if inside of base directory
-            if (Info.FullName.StartsWith(baseDir.FullName, PlatformPathComparer))
+            if (IsInside(Info.FullName, baseDir.FullName))
                 return true;
 
             // or in a registered virtual directory
-            return _vds.Directories.Any(k => Info.FullName.StartsWith(k.Value.FullName, PlatformPathComparer));
+            return _vds.Directories.Any(k => IsInside(Info.FullName, k.Value.FullName));
         }
 
         bool MayAccessVDSFileOrPath(string FileOrPath)
@@ -161,7 +164,7 @@ namespace FileManagerPlugin
 
             FileOrPath = string.Join(Path.DirectorySeparatorChar.ToString(), splitted.Skip(1)); // Strip out the virtual directory name
 
-            return new FileInfo(Path.Combine(baseDir.FullName, FileOrPath)).FullName.StartsWith(baseDir.FullName, PlatformPathComparer);
+            return IsInside(new FileInfo(Path.Combine(baseDir.FullName, FileOrPath)).FullName, baseDir.FullName);
         }
 
         FileInfo GetLocalFile(string Filename, bool throwIfNotExists = false)
@@ -226,7 +229,7 @@ namespace FileManagerPlugin
                 // For directories, add a backup exclude rule to the PARENT folder
                 var directory = GetDirectory(ModifyPath);
 
-                if (!directory.Exists)
+                if (directory == null || !directory.Exists)
                 {
                     return ActionResult.FailureReason("The specified path doesn't exist.".RawString());
                 }
@@ -239,7 +242,7 @@ namespace FileManagerPlugin
                 // For files, add a backup exclude rule inside of the file's current folder.
                 var file = GetFile(ModifyPath);
 
-                if (!file.Exists)
+                if (file == null || !file.Exists)
                 {
                     return ActionResult.FailureReason("The specified file doesn't exist.".RawString());
                 }
@@ -314,7 +317,7 @@ namespace FileManagerPlugin
                 }
             };
 
-            using (var zip = new ZipFile(target.FullName))
+            var zip = new ZipFile(target.FullName); // disposed by the task below when it ends
             {
                 zip.SaveProgress += saveProgress;
                 zip.ZipErrorAction = ZipErrorAction.InvokeErrorEvent;
@@ -334,6 +337,10 @@ namespace FileManagerPlugin
                     catch (Exception ex)
                     {
                         task.End(TaskState.Failed, ex.Message);
+                    }
+                    finally
+                    {
+                        zip.Dispose();
                     }
                 });
                 return task;
@@ -369,7 +376,7 @@ namespace FileManagerPlugin
 
             try
             {
-                using (var zip = new ZipFile(file.FullName))
+                var zip = new ZipFile(file.FullName); // disposed when the extraction below ends
                 {
                     EventHandler<ExtractProgressEventArgs> extractProgress = null;
                     extractProgress = (sender, e) =>
@@ -381,7 +388,7 @@ namespace FileManagerPlugin
                                 if (!MayAccessFileOrPath(Path.Combine(e.ExtractLocation, e.CurrentEntry.FileName)))
                                 {
                                     e.Cancel = true;
-                                    task.End(TaskState.Completed);
+                                    task.End(TaskState.Failed, $"The archive entry {e.CurrentEntry.FileName} may not be extracted there.");
                                     zip.ExtractProgress -= extractProgress;
                                 }
                                 break;
@@ -398,7 +405,7 @@ namespace FileManagerPlugin
                     zip.ExtractProgress += extractProgress;
                     zip.ZipError += Zip_ZipError;
                     zip.ZipErrorAction = ZipErrorAction.InvokeErrorEvent;
-                    zip.ExtractAllAsync(target.FullName, ExtractExistingFileAction.OverwriteSilently, task);
+                    zip.ExtractAllAsync(target.FullName, ExtractExistingFileAction.OverwriteSilently, task).ContinueWith(_ => zip.Dispose());
                 }
             }
             catch (UnauthorizedAccessException ua)
@@ -427,7 +434,7 @@ namespace FileManagerPlugin
             if (!_settings.Security.RestrictUploadExtensions)
                 return true;
 
-            return _settings.Security.UploadableExtensions.Contains(ext.Substring(1), StringComparer.InvariantCultureIgnoreCase);
+            return _settings.Security.UploadableExtensions.Contains(ext.TrimStart('.'), StringComparer.InvariantCultureIgnoreCase);
         }
 
         bool CanDownloadExtension(string ext)
@@ -435,7 +442,7 @@ namespace FileManagerPlugin
             if (!_settings.Security.RestrictDownloadExtensions)
                 return true;
 
-            return _settings.Security.DownloadableExtensions.Contains(ext.Substring(1), StringComparer.InvariantCultureIgnoreCase);
+            return _settings.Security.DownloadableExtensions.Contains(ext.TrimStart('.'), StringComparer.InvariantCultureIgnoreCase);
         }
 
         public FileInfo GetFile(string Filename, bool throwIfNotExists = false)
@@ -607,7 +614,7 @@ namespace FileManagerPlugin
 
             var InputFile = GetFile(Filename, true);
 
-            if (!CanDownloadExtension(InputFile.Extension))
+            if (InputFile == null || !CanDownloadExtension(InputFile.Extension))
                 return null;
 
             if (Position == 0)
@@ -643,7 +650,7 @@ namespace FileManagerPlugin
             var chunkData = Convert.FromBase64String(splitted[1]);
             var file = GetFile(Filename, false);
 
-            if (!CanUploadExtension(file.Extension))
+            if (file == null || !CanUploadExtension(file.Extension))
                 return;
 
             if (Delete)
@@ -666,6 +673,9 @@ namespace FileManagerPlugin
         {
             var file = GetFile(Filename, false);
 
+            if (file == null)
+                return ActionResult<string>.FailureReason("Access denied");
+
             if (!CanDownloadExtension(file.Extension))
                 return ActionResult<string>.FailureReason("Invalid file extension.");
 
@@ -686,27 +696,25 @@ namespace FileManagerPlugin
                     stream = entry.FileStream;
                     entry.LastUpdate = DateTime.UtcNow;
                 }
-            }
 
-            var remainingBytes = stream.Length - Offset;
-            var bytesToRead = (int)Math.Min(ChunkSize, remainingBytes);
-            var data = new byte[bytesToRead];
+                // The shared stream is sought and read under the lock: another read or the cleanup timer may use it too
+                var remainingBytes = stream.Length - Offset;
+                var bytesToRead = (int)Math.Min(ChunkSize, remainingBytes);
+                var data = new byte[bytesToRead];
 
-            if (stream.Position != Offset)
-            {
-                stream.Seek(Offset, SeekOrigin.Begin);
-            }
+                if (stream.Position != Offset)
+                {
+                    stream.Seek(Offset, SeekOrigin.Begin);
+                }
 
-            if (stream.Read(data, 0, bytesToRead) == remainingBytes)
-            {
-                lock (_openFileStreams)
+                if (stream.Read(data, 0, bytesToRead) == remainingBytes)
                 {
                     stream.Dispose();
                     _openFileStreams.TryRemove(Filename, out _);
                 }
-            }
 
-            return ActionResult<string>.Success(Convert.ToBase64String(data));
+                return ActionResult<string>.Success(Convert.ToBase64String(data));
+            }
         }
 
         private sealed class FileStreamOccupancy
@@ -732,6 +740,9 @@ namespace FileManagerPlugin
             var bytes = Convert.FromBase64String(Data);
             var file = GetFile(Filename);
 
+            if (file == null)
+                return ActionResult.AccessDenied;
+
             if (!CanUploadExtension(file.Extension))
                 return ActionResult.FailureReason("Invalid file extension.");
 
@@ -747,6 +758,7 @@ namespace FileManagerPlugin
 
             FileStream fileStream;
             SemaphoreSlim fileLock;
+            FileStreamOccupancy occupancy;
             lock (_openFileStreams)
             {
                 if (!_openFileStreams.ContainsKey(Filename))
@@ -756,14 +768,16 @@ namespace FileManagerPlugin
                         DateTime.UtcNow,
                         currentSessionID);
                 }
-                fileStream = _openFileStreams[Filename].FileStream;
-                fileLock = _openFileStreams[Filename].FileLock;
+                occupancy = _openFileStreams[Filename];
+                occupancy.LastUpdate = DateTime.UtcNow; // each chunk keeps the upload from the cleanup timer
+                fileStream = occupancy.FileStream;
+                fileLock = occupancy.FileLock;
             }
 
             await fileLock.WaitAsync();
             try
             {
-                if (_openFileStreams[Filename].SessionID != currentSessionID)
+                if (occupancy.SessionID != currentSessionID)
                 {
                     return ActionResult.FailureReason("Another session is currently using this file.");
                 }
@@ -784,8 +798,11 @@ namespace FileManagerPlugin
                         file.Delete();
                     }
 
-                    fileStream.Dispose();
-                    _openFileStreams.TryRemove(Filename, out _);
+                    lock (_openFileStreams)
+                    {
+                        fileStream.Dispose();
+                        _openFileStreams.TryRemove(Filename, out _);
+                    }
 
                     System.IO.File.Move(tempFilename, file.FullName);
 
@@ -812,6 +829,8 @@ namespace FileManagerPlugin
         public ActionResult DownloadFileFromURL(Uri Source, string TargetDirectory)
         {
             var targetDir = GetDirectory(TargetDirectory);
+            if (targetDir == null)
+                return ActionResult.AccessDenied;
             var targetFile = Path.Combine(targetDir.FullName, Source.Segments.Last());
             if (!targetDir.Exists)
                 return ActionResult.FailureReason("The specified directory does not exist.");
@@ -842,6 +861,8 @@ namespace FileManagerPlugin
         public ActionResult RenameFile(string Filename, string NewFilename)
         {
             var fileInfo = GetFile(Filename, true);
+            if (fileInfo == null)
+                return ActionResult.AccessDenied;
             var newFileName = Path.Combine(fileInfo.DirectoryName, NewFilename);
 
             if (File.Exists(newFileName))
@@ -886,6 +907,8 @@ namespace FileManagerPlugin
             if ( origin == null ) return ActionResult.AccessDenied;                     // Bail if origin isn't accessible
 
             var target = GetFile(Path.Combine(TargetDirectory, origin.Name));           // Expected destination
+
+            if (target == null) return ActionResult.AccessDenied;                     // Bail if the target isn't accessible
 
             if (target.Exists)
                 throw new InvalidOperationException("A file with this name already exists");
@@ -1118,7 +1141,7 @@ namespace FileManagerPlugin
 
                 DateTime Started = DateTime.UtcNow;
 
-                using (FileStream outStream = file.OpenWrite())
+                using (FileStream outStream = file.Open(FileMode.Create, FileAccess.Write))
                 {
                     Data.BufferedCopyTo(outStream);
                 }

@@ -67,7 +67,7 @@ namespace GenericModule
 			if (module.settings.App.PreStartStages.Any())
 			{
 				RunStages(module.settings.App.PreStartStages).ContinueWith(t => {
-					if (t.Result)
+					if (t.IsCompletedSuccessfully && t.Result)
 						StartProcess();
 					else
 						State = ApplicationState.Failed;
@@ -142,7 +142,8 @@ namespace GenericModule
 			else
 			{
 				task = updateTask = module.taskManager.CreateTask($"Updating {ApplicationName}", "Running the update stages");
-				RunStages(module.settings.App.UpdateSources).ContinueWith(t => task.End(t.Result ? TaskState.Completed : TaskState.Failed, t.Result ? null : "An update stage failed."));
+				RunStages(module.settings.App.UpdateSources).ContinueWith(t => task.End(t.IsCompletedSuccessfully && t.Result ? TaskState.Completed : TaskState.Failed,
+					t.IsFaulted ? t.Exception.InnerException.Message : t.Result ? null : "An update stage failed."));
 			}
 			task.WaitForCompletionAsync().ContinueWith(_ => {
 				updateTask = null;

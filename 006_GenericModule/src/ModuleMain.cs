@@ -126,7 +126,7 @@ namespace GenericModule
 								".json" => "jsonkvp",
 								".properties" => "kvp",
 								".ini" => "ini",
-								_ => ext.Substring(1)
+								_ => ext.TrimStart('.')
 							};
 						}
 					}
@@ -137,6 +137,7 @@ namespace GenericModule
 				{
 					log.Error((FormattableString)$"unable to read meta config manifest file.");
 					log.WriteException(e);
+					MetaConfigFiles ??= Enumerable.Empty<MetaConfigFile>();
 				}
 			}
 			else
@@ -314,7 +315,7 @@ namespace GenericModule
 						WriteConfigFile(finalpath, fileInfo.Subsections, fileInfo.ConfigFormat, fileInfo);
 						break;
 					case "jsonkvp":
-						WriteConfigFile(finalpath, fileInfo.Subsections, "\t\"{0}\":\"{1}\"", fileInfo, fileHeader: "{", fileFooter: "}");
+						WriteConfigFile(finalpath, fileInfo.Subsections, "\t{0}:{1}", fileInfo, fileHeader: "{", fileFooter: "}", asJson: true);
 						break;
 				}
 			}
@@ -381,7 +382,7 @@ namespace GenericModule
 			foreach (var kvp in result.ToList())
 			{
 				DynamicSettingSpec dss = DynamicSettingSpecs.FirstOrDefault(dss => dss.FieldName == kvp.Key);
-				if (dss != null && !dss.ExcludeFromImport && Backing[kvp.Key] != kvp.Value)
+				if (dss != null && !dss.ExcludeFromImport && (!Backing.TryGetValue(kvp.Key, out var current) || current != kvp.Value))
 				{
 					log.Debug((FormattableString)$"Importing {kvp.Key} with value {kvp.Value}");
 					Backing[kvp.Key] = kvp.Value;
@@ -712,7 +713,7 @@ namespace GenericModule
 			}
 		}
 
-		private void WriteConfigFile(string finalPath, IEnumerable<MetaConfigSubsection> subsections, string configFormat, MetaConfigFile fileInfo, string configHeaderFormat = null, string fileHeader = null, string fileFooter = null)
+		private void WriteConfigFile(string finalPath, IEnumerable<MetaConfigSubsection> subsections, string configFormat, MetaConfigFile fileInfo, string configHeaderFormat = null, string fileHeader = null, string fileFooter = null, bool asJson = false)
 		{
 			try
 			{
@@ -722,25 +723,30 @@ namespace GenericModule
 				if (!String.IsNullOrEmpty(fileHeader))
 					sw.WriteLine(fileHeader);
 				IDictionary<string, string> sharedVariables = settings.App.GetSharedVariables();
+				// JSON entries are quoted and escaped strings, separated by commas
+				string quote(string text) => asJson ? JsonConvert.ToString(text) : text;
+				var lines = new List<string>();
 				void handlerSubsection(MetaConfigSubsection s)
 				{
 					if (!string.IsNullOrWhiteSpace(configHeaderFormat))
 					{
-						sw.WriteLine(string.Format(configHeaderFormat, s.Heading));
+						lines.Add(string.Format(configHeaderFormat, s.Heading));
 					}
 					if (s.AutoMap)
 					{
 						DynamicSettingSpecs
 							.Where(s => !s.IncludeInCommandLine)
 							.Select(s => new { name = s.FieldName, value = settings.App.GetValue(s, platform.OS) })
-							.Select(n => string.Format(configFormat, n.name, n.value))
-							.ForEach(sw.WriteLine);
+							.Select(n => string.Format(configFormat, quote(n.name), quote(n.value)))
+							.ForEach(lines.Add);
 					}
 					s.SettingMappings.Select(kvp => new { name = kvp.Key, spec = DynamicSettingSpecs.FirstOrDefault(s => s.FieldName == kvp.Value), value = sharedVariables.ContainsKey(kvp.Value) ? sharedVariables[kvp.Value] : kvp.Value })
-						.Select(n => string.Format(configFormat, n.name, n.spec == null ? n.value : settings.App.GetValue(n.spec, platform.OS)))
-						.ForEach(sw.WriteLine);
+						.Select(n => string.Format(configFormat, quote(n.name), quote(n.spec == null ? n.value : settings.App.GetValue(n.spec, platform.OS))))
+						.ForEach(lines.Add);
 				}
 				subsections.ForEach(handlerSubsection);
+				if (lines.Count > 0)
+					sw.WriteLine(string.Join((asJson ? "," : "") + sw.NewLine, lines));
 				if (!String.IsNullOrEmpty(fileFooter))
 					sw.WriteLine(fileFooter);
 			}

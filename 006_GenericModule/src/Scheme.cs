@@ -57,7 +57,7 @@ namespace GenericModule
                     ".json" => "jsonkvp",
                     ".properties" => "kvp",
                     ".ini" => "ini",
-                    _ => fext.Substring(1)
+                    _ => fext.TrimStart('.')
                 };
             }
 

@@ -102,9 +102,10 @@ namespace GenericModule
 			}
 
 			bool qResult = steamServer?.Init() ?? true;
-			bool uResult = udpServer?.Init() ?? false;
+			bool uResult = udpServer?.Init() ?? true;
 
-			return ActionResult.FromBool(qResult && uResult);
+			IsActive = qResult && uResult;
+			return ActionResult.FromBool(IsActive);
 		}
 
 		public void Stop()

@@ -183,6 +183,11 @@ namespace SevenDaysModule
         {
             if (State != ApplicationState.Offline && State != ApplicationState.Sleeping)
             {
+                if (telnet?.Connected != true)
+                {
+                    module.log.Warning($"Unable to send '{message}': the telnet console is not connected.");
+                    return;
+                }
                 System.Threading.Tasks.Task.Run(() =>
                 {
                     return telnet.SendMessage(message);

@@ -148,13 +148,16 @@ namespace ModuleShared
 
         public static void BufferedCopyTo(this Stream Source, Stream Target, int BufferSize = 81920) => Source.CopyTo(Target, BufferSize);
 
-        /// <summary>Extracts every entry into Target, raising the zip's ExtractProgress events (a handler may cancel an entry, which stops the extraction).
-        /// It is done when this returns, as callers dispose the zip right after; errors are thrown to the caller. Ends the task if no handler did.</summary>
+        /// <summary>Extracts every entry into Target in the background, raising the zip's ExtractProgress events (a handler may cancel an entry,
+        /// which stops the extraction). Ends the task if no handler did: failed with the error's message, else completed.</summary>
         public static Task ExtractAllAsync(this Ionic.Zip.ZipFile Zip, string Target, Ionic.Zip.ExtractExistingFileAction Action, RunningTask Task)
         {
-            Zip.ExtractAll(Target, Action);
-            if (Task.State == TaskState.Running) { Task.End(TaskState.Completed); }
-            return System.Threading.Tasks.Task.CompletedTask;
+            return System.Threading.Tasks.Task.Run(() =>
+            {
+                try { Zip.ExtractAll(Target, Action); }
+                catch (Exception ex) { Task.End(TaskState.Failed, ex.Message); }
+                if (Task.State == TaskState.Running) { Task.End(TaskState.Completed); }
+            });
         }
     }
 }
