@@ -172,8 +172,7 @@ namespace PicoRCON
             {
                 if (getresponses && Client is SourceRconClient) // only source waits for its answer
                 {
-                    object tmptransport = Client;
-                    var source = tmptransport as SourceRconClient;
+                    var source = Client as SourceRconClient;
                     if (source != null)
                     {
                         var response = source.SendMessage(new SourceRconPacket(SourceRconPacket.PacketType.ServerResponse, message), false).UnwrapTask();
