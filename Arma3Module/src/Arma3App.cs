@@ -173,9 +173,9 @@ namespace Arma3Module
         #region Universal Game Server Functions
         public bool IsGameServerInstalled()
         {
-            string arma3base = System.IO.Path.Combine(System.IO.Path.Combine(module.settings.Arma3.SteamCMDPath, AppID.ToString()), ServerAppPath[module.os]);
-            module.log.Info($"Checking for server at {arma3base}");
-            bool ret = File.Exists(arma3base);
+            string arma3Exe = System.IO.Path.Combine(System.IO.Path.Combine(module.settings.Arma3.SteamCMDPath, AppID.ToString()), ServerAppPath[module.os]);
+            module.log.Info($"Checking for server at {arma3Exe}");
+            bool ret = File.Exists(arma3Exe);
             module.log.Info(ret ? "File found OK" : "File not found, presumed missing.");
             return ret;
         }
@@ -209,7 +209,6 @@ namespace Arma3Module
             ApplicationProcess = new AMPProcess();
             string arma3base = System.IO.Path.Combine(module.settings.Arma3.SteamCMDPath, AppID.ToString());
             string arma3Profiles = Path.GetFullPath(System.IO.Path.Combine(arma3base, "A3Master"));
-            string arma3Server = Path.GetFullPath(System.IO.Path.Combine(arma3base, "A3Files"));
             string arma3BePath = Path.GetFullPath(System.IO.Path.Combine(arma3Profiles, "battleye"));
 
             WriteBEConfig(arma3BePath);
@@ -287,8 +286,7 @@ namespace Arma3Module
 
         private string GenerateRandomPassword()
         {
-            var guid = Guid.NewGuid();
-            return guid.ToString("N");
+            return Guid.NewGuid().ToString("N");
         }
 
         public ActionResult StartGameServer()
@@ -311,9 +309,6 @@ namespace Arma3Module
 
             string arma3base = System.IO.Path.Combine(module.settings.Arma3.SteamCMDPath, AppID.ToString());
             string arma3Exe = Path.Combine(arma3base, ServerAppPath[module.os]);
-            string arma3Profiles = Path.GetFullPath(Path.Combine(arma3base, "A3Master"));
-            string arma3Server = Path.GetFullPath(Path.Combine(arma3base, "A3Files"));
-            string arma3BePath = Path.GetFullPath(Path.Combine(arma3Profiles, "battleye"));
 
             if (!File.Exists(arma3Exe))
             {
@@ -491,7 +486,6 @@ namespace Arma3Module
             // - in the meantime each "Join" event needs to be cached atomically.
             var id = match.Groups[1].Value;
             var sessionId = match.Groups[2].Value;
-            var username = match.Groups[3].Value;
 
             var user = Users.Where(u => u.SessionID == sessionId).FirstOrDefault();
             if (user == null)
