@@ -154,12 +154,12 @@ namespace InstanceManagerPlugin
 			List<InstanceSummary> result = new List<InstanceSummary>();
 			
 			foreach (AMPInstanceBase baseInstance in Source) {
-				InstanceSummary existingThat = Destination.FirstOrDefault(findingThat => findingThat.InstanceID == baseInstance.InstanceID);
+				InstanceSummary existingSummary = Destination.FirstOrDefault(summary => summary.InstanceID == baseInstance.InstanceID);
 				
-				if (existingThat != null) {
-					// Update existingThat
-					UpdateFrom(baseInstance, existingThat);
-					result.Add(existingThat);
+				if (existingSummary != null) {
+					// Update existingSummary
+					UpdateFrom(baseInstance, existingSummary);
+					result.Add(existingSummary);
 				}
 				else {
 					// Create a new InstanceSummary

@@ -69,7 +69,7 @@ namespace InstanceManagerPlugin
         /// Updates this instance's Running state if it's changed since our last refresh.
         /// </summary>
         /// <returns>True on reconfigure, false if no update was performed.</returns>
-        internal bool UpdateIfDifferentFromFrom(InstanceStatus status)
+        internal bool UpdateIfDifferentFrom(InstanceStatus status)
         {
             bool willModify = !(Running == status.Running);
             Running = status.Running;

@@ -298,11 +298,11 @@ namespace InstanceManagerPlugin
                 return ActionResult<bool>.FailureReason("Not logged in");
             }
 
-            IEnumerable<InstanceStatus> endStat = null;
+            IEnumerable<InstanceStatus> statuses = null;
             try
             {
                 await UpdateTargetInfo();
-                endStat = await API.ADSModule.GetInstanceStatuses();
+                statuses = await API.ADSModule.GetInstanceStatuses();
             }
             catch {
                 return ActionResult<bool>.FailureReason("Remote target is unavailable");
@@ -313,21 +313,21 @@ namespace InstanceManagerPlugin
             var modified = new List<RemoteAMPInstance>();
             var deleted = new List<RemoteAMPInstance>();
 
-            if (endStat == null)
+            if (statuses == null)
             {
                 return ActionResult<bool>.FailureReason("Remote target returned no instances");
             }
 
 
-            foreach (var instanceStatus in endStat)
+            foreach (var instanceStatus in statuses)
             {
-                var oInstance = cachedRemoteInstances.Find(instance => instance.InstanceID == instanceStatus.InstanceID);
-                if (oInstance != null)
+                var cachedInstance = cachedRemoteInstances.Find(instance => instance.InstanceID == instanceStatus.InstanceID);
+                if (cachedInstance != null)
                 {
-                    if (oInstance.UpdateIfDifferentFromFrom(instanceStatus))
+                    if (cachedInstance.UpdateIfDifferentFrom(instanceStatus))
                     {
-                        InstanceStateChanged?.InvokeSafe(this, new InstanceEventArgs(oInstance));
-                        modified.Add(oInstance);
+                        InstanceStateChanged?.InvokeSafe(this, new InstanceEventArgs(cachedInstance));
+                        modified.Add(cachedInstance);
                     }
                     
                 }
@@ -339,7 +339,7 @@ namespace InstanceManagerPlugin
 
             foreach(var p in cachedRemoteInstances)
             {
-                var f = endStat.FirstOrDefault(d => d.InstanceID == p.InstanceID);
+                var f = statuses.FirstOrDefault(d => d.InstanceID == p.InstanceID);
                 if(f == null)
                 {
                     deleted.Add(p);
@@ -392,8 +392,7 @@ namespace InstanceManagerPlugin
 
         public bool InstanceIsRunning(AMPInstanceBase Spec)
         {
-            var g = Spec as RemoteAMPInstance;
-            return g.Running;
+            return (Spec as RemoteAMPInstance).Running;
         }
 
         RemoteAMPInstance GetInstance(Guid InstanceID)
@@ -517,9 +516,7 @@ namespace InstanceManagerPlugin
                 throw new UnauthorizedAccessException();
             }
 
-            var result = await API.ADSModule.UpdateInstanceInfo(rai.InstanceID.ToString(), rai.FriendlyName, rai.Description, rai.DaemonAutostart, rai.Suspended, rai.ExcludeFromFirewall, rai.IsContainerInstance, rai.ContainerMemoryMB, rai.ContainerSwapMB, rai.ContainerMemoryPolicy, rai.ContainerCPUs, rai.SpecificDockerImage);
-            var ok = result.Status;
-            return result;
+            return await API.ADSModule.UpdateInstanceInfo(rai.InstanceID.ToString(), rai.FriendlyName, rai.Description, rai.DaemonAutostart, rai.Suspended, rai.ExcludeFromFirewall, rai.IsContainerInstance, rai.ContainerMemoryMB, rai.ContainerSwapMB, rai.ContainerMemoryPolicy, rai.ContainerCPUs, rai.SpecificDockerImage);
         }
 
         public Task CloneInstance(AMPInstanceBase instance, string newInstanceName, string licenceKey, string newInstanceUsername, string newInstancePassword)

@@ -35,7 +35,6 @@ namespace AMPAPI {
 			Uri uri = new Uri(BaseURI, $"API/{Module}/{Method}");
 			JObject postData = (Parameters == null) ? new JObject() : JObject.FromObject(Parameters);
 			postData.Add("SESSIONID", AMPSession.Current?.RemoteAuthToken?.ToString() ?? LoginToken);
-			string json = JsonConvert.SerializeObject(postData);
 			StringContent content = new StringContent(postData.ToString());
 			string responseString = null;
 			try {
