@@ -119,7 +119,7 @@ namespace FileManagerPlugin
 				return 1;
 			}
 			AMPSession.Current = userSession;
-			FileInfo file = this.vfs.GetFile(console.CurrentPath.Substring(1) + "/" + args.FirstOrDefault<string>(), false);
+			FileInfo file = this.vfs.GetFile(console.CurrentPath.Substring(1) + "/" + args.FirstOrDefault(), false);
 			if (file == null || !file.Exists)
 			{
 				console.WriteLine("No such file.");
@@ -131,7 +131,7 @@ namespace FileManagerPlugin
 			}
 			return 0;
 		}
-		private int HandleUnzip(string[] args, SshConsole info, ServerSession serverSession)
+		private int HandleUnzip(string[] args, SshConsole console, ServerSession serverSession)
 		{
 
 			if (!(serverSession.Context is IWebSession userSession))
@@ -144,41 +144,41 @@ namespace FileManagerPlugin
 			}
 			if (args.Length < 1)
 			{
-				info.WriteLine("Filename required.");
+				console.WriteLine("Filename required.");
 				return 1;
 			}
 
-			string sourceFile = info.CurrentPath.Substring(1) + "/" + args.FirstOrDefault();
+			string sourceFile = console.CurrentPath.Substring(1) + "/" + args.FirstOrDefault();
 
-			string targetFile = info.CurrentPath.Substring(1);
+			string targetFile = console.CurrentPath.Substring(1);
 
 
 			ActionResult actionResult = this.vfs.ExtractArchive(sourceFile, targetFile);
 			RunningTask task = actionResult as RunningTask;
 			if (task != null)
 			{
-				info.WriteLine($"Extracting {sourceFile} to {targetFile}...");
+				console.WriteLine($"Extracting {sourceFile} to {targetFile}...");
 				EventHandler<EventArgs> progressHandler = delegate (object s, EventArgs e)
 				{
-					info.WriteLine($"Extracting: {task.ProgressPercent}%...");
+					console.WriteLine($"Extracting: {task.ProgressPercent}%...");
 				};
 				task.ProgressChanged += progressHandler;
 				task.WaitForCompletionAsync().UnwrapTask();
 				task.ProgressChanged -= progressHandler;
-				info.WriteLine("\nDone!");
+				console.WriteLine("\nDone!");
 			}
 			else
 			{
 				if (!actionResult.Status)
 				{
-					info.WriteLine("Unable to unzip: " + actionResult.Reason);
+					console.WriteLine("Unable to unzip: " + actionResult.Reason);
 					return 1;
 				}
 			}
 			return 0;
 		}
 
-        private int HandleWget(string[] args, SshConsole info, ServerSession serverSession)
+        private int HandleWget(string[] args, SshConsole console, ServerSession serverSession)
         {
 
             if (!(serverSession.Context is IWebSession userSession))
@@ -191,54 +191,54 @@ namespace FileManagerPlugin
             }
             if (args.Length < 1)
             {
-                info.WriteLine("URL required.");
+                console.WriteLine("URL required.");
                 return 1;
             }
 
             if (!Uri.TryCreate(args.FirstOrDefault(), UriKind.Absolute, out var targetUrl))
             {
-                info.WriteLine("Invalid URI.");
+                console.WriteLine("Invalid URI.");
                 return 1;
             }
 
-            string targetFile = info.CurrentPath.Substring(1) + "/" + targetUrl.Segments.LastOrDefault();
+            string targetFile = console.CurrentPath.Substring(1) + "/" + targetUrl.Segments.LastOrDefault();
             var targetOut = this.vfs.GetFile(targetFile, false);
 
             if (targetOut == null)
             {
-                info.WriteLine("Can't do that.");
+                console.WriteLine("Can't do that.");
                 return 1;
             }
 
             RunningTask task = new RunningTask(null);
-            info.WriteLine($"Downloading {targetUrl} to {targetFile}...");
+            console.WriteLine($"Downloading {targetUrl} to {targetFile}...");
             EventHandler<EventArgs> progressHandler = delegate (object s, EventArgs e)
            {
-               info.WriteLine($"Downloading: {task.ProgressPercent}%...");
+               console.WriteLine($"Downloading: {task.ProgressPercent}%...");
            };
             task.ProgressChanged += progressHandler;
 
             Utilities.DownloadFileWithProgressAsync(targetUrl.ToString(), targetOut.FullName, task, true, "CaldaNix/AMP_DLM").UnwrapTask();
 
             task.ProgressChanged -= progressHandler;
-            info.WriteLine($"\nDone!");
+            console.WriteLine($"\nDone!");
 
 
             return 0;
 
         }
 
-        private int HandleMd5sum(string[] args, SshConsole info)
+        private int HandleMd5sum(string[] args, SshConsole console)
 		{
 			if (args.Length < 1)
 			{
-				info.WriteLine("Filename required.");
+				console.WriteLine("Filename required.");
 				return 1;
 			}
-			FileInfo file = this.vfs.GetFile(info.CurrentPath.Substring(1) + "/" + args.FirstOrDefault<string>(), false);
+			FileInfo file = this.vfs.GetFile(console.CurrentPath.Substring(1) + "/" + args.FirstOrDefault(), false);
 			if (file == null || !file.Exists)
 			{
-				info.WriteLine("No such file.");
+				console.WriteLine("No such file.");
 				return 1;
 			}
 			string text;
@@ -249,7 +249,7 @@ namespace FileManagerPlugin
 					text = BitConverter.ToString(md.ComputeHash(fileStream)).Replace("-", "").ToLowerInvariant();
 				}
 			}
-			info.WriteLine(text + "\t" + file.Name);
+			console.WriteLine(text + "\t" + file.Name);
 			return 0;
 		}
 
@@ -257,7 +257,7 @@ namespace FileManagerPlugin
 		{
 			WebMethods webMethods = new WebMethods(this._settings, this._tasks, this._platform.OS, this._log, vds);
 			APIMethods = webMethods;
-			this.vfs = (IVirtualFileService)webMethods;
+			this.vfs = webMethods;
 			_features.RegisterFeature<IVirtualDirectoryService>(vds);
 			this._features.RegisterFeature<IWSTransferHandler>(webMethods);
 		}
@@ -351,7 +351,7 @@ namespace FileManagerPlugin
 					InternalServer.ShellCommand += this.Server_ShellCommand;
 
 					InternalServer.ErrorOccurred += this.Server_ErrorOccurred;
-					Rebex.Security.Cryptography.CryptoHelper.SetOption((object)InternalServer.Settings.SshParameters, "SoftwareVersion", (object)"AMP Embedded SSH // AMP");
+					Rebex.Security.Cryptography.CryptoHelper.SetOption(InternalServer.Settings.SshParameters, "SoftwareVersion", "AMP Embedded SSH // AMP");
 					InternalServer.Settings.ShellWelcomeMessage = "Welcome To CaldaNix AMP Embedded SSH";
 
 					InternalServer.Settings.ShellSystemType = $"AMP Embedded SSH // AMP // {_platform.OS} {_platform.PlatformName} on {_platform.CPUInfo.ModelName} ({_platform.SystemType})";

@@ -531,8 +531,6 @@ namespace FileManagerPlugin
         public IEnumerable<DirectoryListing> GetDirectoryListing(string Dir)
         {
             Dir = Regex.Replace(Dir, @"[\/]", Path.DirectorySeparatorChar.ToString());
-            var baseDir = new DirectoryInfo(_settings.FileManager.BasePath);
-
             bool isRootDir = string.IsNullOrWhiteSpace(Dir);
 
             DirectoryInfo dir = GetDirectory(Dir);
