@@ -44,7 +44,7 @@ namespace GenericModule
 
 		public override bool HasFrontendContent { get; } = true;
 
-		public ModuleMain(ILogger log, IConfigSerializer config, IPlatformInfo platform, IRunningTasksManager taskManager, IFeatureManager features, IAMPInstanceInfo info) : base(){
+		public ModuleMain(ILogger log, IConfigSerializer config, IPlatformInfo platform, IRunningTasksManager taskManager, IFeatureManager features, IAMPInstanceInfo info) {
 			this.log = log;
 			this.platform = platform;
 			this.taskManager = taskManager;
@@ -241,8 +241,7 @@ namespace GenericModule
 				steam.UpdateProgressChange += app.ProgressChange;
 			}
 			if (features.GetFeatureIsAvailable<IUpdateProvider>()) {
-				var provider = features.RequestFeature<IUpdateProvider>();
-				app.UpdateProvider = provider;
+				app.UpdateProvider = features.RequestFeature<IUpdateProvider>();
 			}
 		}
 
@@ -283,7 +282,6 @@ namespace GenericModule
 			foreach (MetaConfigFile fileInfo in files)
 			{
 				string finalpath = Path.Combine(app.BaseDirectory, settings.App.GetTemplatedValue(fileInfo.ConfigFile, platform.OS));
-				string dir = Path.GetDirectoryName(finalpath);
 				if (!File.Exists(finalpath))
 				{
 					continue;
@@ -295,8 +293,7 @@ namespace GenericModule
 
 		public void WriteMetaconfigs()
 		{
-			IEnumerable<MetaConfigFile> files = MetaConfigFiles;
-			foreach (MetaConfigFile fileInfo in files)
+			foreach (MetaConfigFile fileInfo in MetaConfigFiles)
 			{
 				string finalpath = Path.Combine(app.BaseDirectory, settings.App.GetTemplatedValue(fileInfo.ConfigFile, platform.OS));
 				string dir = Path.GetDirectoryName(finalpath);
@@ -355,7 +352,7 @@ namespace GenericModule
 		{
 			if (!File.Exists(finalPath) && fileInfo.ConfigType != "template") {
 				log.Warning((FormattableString)$"Tried to import config file {finalPath} but the file does not exist.");
-				return new List<string>().ToDictionary(kvp => kvp, kvp => kvp);
+				return new Dictionary<string, string>();
 			}
 
 			IDictionary<string, string> result;
@@ -407,8 +404,8 @@ namespace GenericModule
 				return settings.App.GetValue(spec, platform.OS);
 			}
 			//Replace:
-			string MergedLine = new Regex(@"{{(.+?)}}").Replace(TemplateContent, new MatchEvaluator(action));
-			File.WriteAllText(finalPath, MergedLine, encoding);
+			string MergedContent = new Regex(@"{{(.+?)}}").Replace(TemplateContent, new MatchEvaluator(action));
+			File.WriteAllText(finalPath, MergedContent, encoding);
 			log.Debug((FormattableString)$"Finished merging {finalPath}");
 		}
 
@@ -422,9 +419,8 @@ namespace GenericModule
 			string lineRegex = string.IsNullOrWhiteSpace(fileInfo.ConfigFormatRegex) ? @"^(?<key>.+?)=(?<value>.+?)?$" : fileInfo.ConfigFormatRegex;
 			string keyFormat = string.IsNullOrWhiteSpace(fileInfo.ConfigFormat) ? "{0}={1}" : fileInfo.ConfigFormat;
 			string sectionHeaderRegex = string.IsNullOrWhiteSpace(fileInfo.ConfigHeaderRegex) ? @"^\[(.+?)\]$" : fileInfo.ConfigHeaderRegex;
-			foreach (string l in Content)
+			foreach (string line in Content)
 			{
-				string line = l;
 				if (line.StartsWith("#"))
 				{
 					result.AppendLine(line);
@@ -470,11 +466,9 @@ namespace GenericModule
 			string section = null;
             log.Info((FormattableString)$"Importing config file {finalPath} (INI format).");
 			string lineRegex = string.IsNullOrWhiteSpace(fileInfo.ConfigFormatRegex) ? @"^(?<key>.+?)=(?<value>.+?)?$" : fileInfo.ConfigFormatRegex;
-			string keyFormat = string.IsNullOrWhiteSpace(fileInfo.ConfigFormat) ? "{0}={1}" : fileInfo.ConfigFormat;
 			string sectionHeaderRegex = string.IsNullOrWhiteSpace(fileInfo.ConfigHeaderRegex) ? @"^\[(.+?)\]$" : fileInfo.ConfigHeaderRegex;
-			foreach (string l in Content)
+			foreach (string line in Content)
 			{
-				string line = l;
 				if (line.StartsWith("#"))
 				{
 					continue;
